@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace ShinyScreenSpaceRaytracedReflections
+{
+    public enum SkyboxUpdateMode
+    {
+        Manual,
+        Interval,
+        CustomCubemap,
+    }
+}
