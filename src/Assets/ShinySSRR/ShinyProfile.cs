@@ -117,7 +117,7 @@ namespace ShinyScreenSpaceRaytracedReflections {
         public SkyboxResolution skyboxResolution = SkyboxResolution._1024;
 
 		[Tooltip ("How often the skybox should be baked")]
-		public SkyboxUpdateMode skyboxUpdateMode = SkyboxUpdateMode.Continuous;
+		public SkyboxUpdateMode skyboxUpdateMode = SkyboxUpdateMode.Interval;
 
         [Tooltip ("Time in seconds between each skybox snapshot. 0 = continuous.")]
         public float skyboxUpdateInterval = 3f;
