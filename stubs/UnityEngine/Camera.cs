@@ -5,9 +5,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine {
     public enum RenderingPath { UsePlayerSettings = -1, Forward = 1, DeferredShading = 3 }
-    [System.Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    [System.Flags] public enum DepthTextureMode { None = 0, Depth = 1, MotionVectors = 4 }
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Camera : Behaviour {
         public int pixelWidth = 1920, pixelHeight = 1080;

@@ -7,8 +7,8 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine {
     public enum RenderTextureFormat { ARGB32, ARGBHalf, RGHalf, RHalf }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum RenderTextureReadWrite { Default, Linear }
+    public enum FilterMode { Point, Bilinear }
 
     static class Properties {
         public static T Get<T>(Dictionary<int, object> values, int id) => values.TryGetValue(id, out object value) ? (T)value : default;
