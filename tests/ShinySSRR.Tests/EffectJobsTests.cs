@@ -19,6 +19,10 @@ namespace ShinyScreenSpaceRaytracedReflections.Tests {
             Assert.True(Shader.IsKeywordEnabled("SSR_BACK_FACES"));
             Assert.Equal(0.3f, Shader.GetGlobalFloat(ShaderParams.MinimumThickness));
             Assert.False(UnityEngine.Object.FindAnyObjectByType<BackfacesCamera>(FindObjectsInactive.Exclude));
+
+            ssr.GetComponent<Camera>().pixelWidth = 960;
+            Frame(ssr);
+            Assert.True(backDepth == null);
         }
 
         [Fact]
@@ -138,6 +142,7 @@ namespace ShinyScreenSpaceRaytracedReflections.Tests {
             ssr.GetComponent<Camera>().pixelWidth = 960;
             Assert.Contains("CopyTexture _ReflectionsRT -> RenderTexture 960x1080", Frame(ssr));
             Assert.False(accumulation.IsCreated());
+            Assert.True(accumulation == null);
 
             accumulation = (RenderTexture)Shader.GetGlobalTexture(ShaderParams.PrevResolveNameId);
             ssr.temporalFilter = false;

@@ -9,7 +9,7 @@ namespace ShinyScreenSpaceRaytracedReflections.Tests {
 
         [Fact]
         public void ReflectionsObjectsInViewAreDrawnWithPassOneForEachSubMeshTheMaskLetsThrough() {
-            ShinySSRR ssr = Effect(RenderingPath.Forward);
+            ShinySSRR ssr = Effect(RenderingPath.Forward, s => s.skyboxIntensity = 1);
             Reflective("Floor", new Vector3(0, 0, 5), 2);
             Reflective("Statue", new Vector3(1, 0, 5), 3).GetComponent<Reflections>().subMeshMask = 0b101;
 
@@ -17,6 +17,7 @@ namespace ShinyScreenSpaceRaytracedReflections.Tests {
 
             Assert.Equal(new[] { Draw("Floor", 0), Draw("Floor", 1), Draw("Statue", 0), Draw("Statue", 2) }, log.FindAll(l => l.StartsWith("DrawRenderer")));
             Assert.True(log.IndexOf(Pass("none", "_DownscaledShinyDepthRT", 11)) < log.IndexOf(Draw("Floor", 0)));
+            Assert.Contains("EnableShaderKeyword SSR_SKYBOX", log.GetRange(0, log.IndexOf(Draw("Floor", 0))));
             Assert.Equal(Pass("_RayCastRT", "source", 6), Blits(log)[^2]);
         }
 

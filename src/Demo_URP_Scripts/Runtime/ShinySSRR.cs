@@ -437,6 +437,10 @@ namespace ShinyScreenSpaceRaytracedReflections {
             int rtWidth = Mathf.CeilToInt (cam.pixelWidth / downsampling);
             int rtHeight = Mathf.CeilToInt (cam.pixelHeight / downsampling);
             if (backFacesRT == null || backFacesRT.width != rtWidth || backFacesRT.height != rtHeight) {
+                if (backFacesRT != null) {
+                    backFacesRT.Release ();
+                    DestroyImmediate (backFacesRT);
+                }
                 backFacesRT = new RenderTexture (rtWidth, rtHeight, 16, RenderTextureFormat.RHalf, RenderTextureReadWrite.Linear);
                 backFacesRT.antiAliasing = 1;
                 backFacesRT.filterMode = FilterMode.Point;
@@ -684,6 +688,9 @@ namespace ShinyScreenSpaceRaytracedReflections {
                 if (count > 0 && firstTime) {
 
                     bool noSceneReflections = !deferredRendering;
+                    if (noSceneReflections) {
+                        cmd.Clear ();
+                    }
                     if (settings.skyboxIntensity > 0 && settings.skyboxContributionPass != SkyboxContributionPass.Deferred) {
                         cmd.EnableShaderKeyword("SSR_SKYBOX");
                     } else {
@@ -759,7 +766,6 @@ namespace ShinyScreenSpaceRaytracedReflections {
 
                             if (noSceneReflections) {
                                 noSceneReflections = false;
-                                cmd.Clear ();
                                 ComputeDepth (desc);
                                 cmd.GetTemporaryRT (ShaderParams.RayCast, desc, FilterMode.Point);
                                 cmd.SetRenderTarget (ShaderParams.RayCast);
@@ -817,6 +823,7 @@ namespace ShinyScreenSpaceRaytracedReflections {
                         if (rtAcum != null) {
                             if (rtAcum.width != rtDesc.width || rtAcum.height != rtDesc.height) {
                                 rtAcum.Release ();
+                                DestroyImmediate (rtAcum);
                                 rtAcum = null;
                             }
                         }
