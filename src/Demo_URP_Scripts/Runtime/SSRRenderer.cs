@@ -58,7 +58,7 @@ namespace ShinyScreenSpaceRaytracedReflections {
             isInitialized = false;
         }
 
-        public void UpdateMaterialProperties (Reflections go, ShinySSRR settings) {
+        public void UpdateMaterialProperties (Reflections reflections, ShinySSRR settings) {
             for (int k = 0; k < ssrMaterials.Length; k++) {
                 Material mat = ssrMaterials [k];
                 Material original = originalMaterials [k];

@@ -446,7 +446,7 @@ namespace ShinyScreenSpaceRaytracedReflections {
                 backFacesRT.filterMode = FilterMode.Point;
             }
             backfacesCam.CopyFrom (cam);
-            backfacesCam.cullingMask = cam.cullingMask & (int)computeBackFacesLayerMask;
+            backfacesCam.cullingMask = cam.cullingMask & computeBackFacesLayerMask;
             backfacesCam.renderingPath = RenderingPath.Forward;
             backfacesCam.backgroundColor = new Color (cam.farClipPlane, 0, 0, 0);
             backfacesCam.clearFlags = CameraClearFlags.SolidColor;
@@ -827,9 +827,8 @@ namespace ShinyScreenSpaceRaytracedReflections {
                                 rtAcum = null;
                             }
                         }
-                        RenderTextureDescriptor rtAccDesc = rtDesc;
                         if (rtAcum == null) {
-                            rtAcum = new RenderTexture (rtAccDesc);
+                            rtAcum = new RenderTexture (rtDesc);
                             rtAcum.Create ();
 
                             // initialize acum buffer
@@ -837,7 +836,7 @@ namespace ShinyScreenSpaceRaytracedReflections {
                         }
                         mat.SetFloat (ShaderParams.TemporalResponseSpeed, settings.temporalFilterResponseSpeed);
                         Shader.SetGlobalTexture (ShaderParams.PrevResolveNameId, rtAcum);
-                        cmd.GetTemporaryRT (ShaderParams.TempAcum, rtAccDesc, reflFilterMode);
+                        cmd.GetTemporaryRT (ShaderParams.TempAcum, rtDesc, reflFilterMode);
 
                         cmd.Blit (ShaderParams.ReflectionsTex, ShaderParams.TempAcum, mat, 10);
                         cmd.CopyTexture (ShaderParams.TempAcum, rtAcum);
