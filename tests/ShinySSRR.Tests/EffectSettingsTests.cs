@@ -3,7 +3,7 @@ using UnityEngine;
 using Xunit;
 
 namespace ShinyScreenSpaceRaytracedReflections.Tests {
-    public class EffectJobsTests : SceneTest {
+    public class EffectSettingsTests : SceneTest {
 
         static int Snapshots(List<string> log) => log.FindAll(l => l.StartsWith("RenderToCubemap")).Count;
 
